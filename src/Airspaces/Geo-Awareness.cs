@@ -11,7 +11,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using gdGCS.Forms.Dialogs;
-using Translate;
 using Utilities;
 
 namespace AirspacesPlugin

@@ -1,6 +1,5 @@
 using GMap.NET;
 using GMap.NET.WindowsForms;
-using GMap.NET.WindowsForms.Markers;
 using System;
 using System.Drawing;
 using System.Collections.Generic;
@@ -12,7 +11,6 @@ using System.Windows.Forms;
 using System.Linq;
 using System.IO;
 using System.Text;
-using DarkUI.Controls;
 using Microsoft.Win32;
 using gdGCS;
 using gdGCS.GDCommon;
@@ -622,7 +620,7 @@ namespace AirspacesPlugin
                 {
                     int new_val = Int32.Parse(inputDialog.Value, NumberStyles.Any, CultureInfo.InvariantCulture);
                     this._airspaceSettings.MSL_LIMIT_METERS = new_val;
-                    UpdateAirspacesPolygons();
+                    UpdateAirspacesPolygons(true);
                 } catch  
                 {
                     DarkUI.Forms.DarkMessageBox.ShowError(
@@ -775,7 +773,7 @@ namespace AirspacesPlugin
                 this.RestrictedAreasOverlay.Polygons.Clear();
                 
             } else {
-                UpdateAirspacesPolygons();
+                UpdateAirspacesPolygons(true);
             }
             
             btnToggleOverlay.Checked = _airspaceSettings.IsOverlayEnabled;
