@@ -54,9 +54,11 @@ namespace AirspacesPlugin.Tests
 
         public Host(string userData = null, double lat = 46.5, double lng = 6.6, double zoom = 11)
         {
-            UserData = userData ?? Path.Combine(Path.GetTempPath(), "airspaces-tests", Guid.NewGuid().ToString("N"));
+            UserData = userData ?? NewUserData();
             Directory.CreateDirectory(UserData);
             Dir.UserData = UserData;
+            MainView.MavConnection = null;
+            gdGCS.GDCommon.Terrain.Ground = null;
             _outputStart = _output.ToString().Length;
             StartUi();
             Ui(() =>
@@ -66,6 +68,9 @@ namespace AirspacesPlugin.Tests
                 Plugin = View.StartPlugins(Path.GetDirectoryName(typeof(Airspaces).Assembly.Location)).Single();
             });
         }
+
+        /// <summary>A user data folder of the host's own name, gdGCS, as the pilot's process uses</summary>
+        public static string NewUserData() => Path.Combine(Path.GetTempPath(), "airspaces-tests", Guid.NewGuid().ToString("N"), "gdGCS");
 
         public string Output => _output.ToString().Substring(_outputStart);
 
