@@ -152,6 +152,13 @@ namespace GMap.NET.WindowsForms
             return new Point((int)(world.X - center.X + Width / 2.0), (int)(world.Y - center.Y + Height / 2.0));
         }
 
+        protected override void OnMouseEnter(EventArgs e)
+        {
+            base.OnMouseEnter(e);
+            // the wheel goes to the focused control
+            Focus();
+        }
+
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             base.OnMouseWheel(e);
