@@ -49,6 +49,12 @@ namespace AirspacesPlugin.Tests
                 _ui.Start();
                 ready.WaitOne();
                 _invoker = invoker;
+                // end the message loop before the test process exits
+                AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+                {
+                    invoker.BeginInvoke((Action)Application.ExitThread);
+                    _ui.Join(2000);
+                };
             }
         }
 

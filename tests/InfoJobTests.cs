@@ -19,7 +19,7 @@ namespace AirspacesPlugin.Tests
         {
             string path = Path.Combine(AirspacesProvider.DirAirspace, file);
             host.Click(item);
-            return Host.Until(() => File.Exists(path) ? File.ReadAllText(path) : null);
+            return Host.Until(() => File.Exists(path) && new FileInfo(path).Length > 0 ? File.ReadAllText(path) : null);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using gdGCS.GDMavlink;
 using GMap.NET.WindowsForms;
@@ -14,6 +15,9 @@ namespace AirspacesPlugin.Tests
     {
         private static List<GMapPolygon> Drawn(Host host, int count)
         {
+            // the plug-in redraws on the thread pool: let a redraw still under way end, then look again
+            Host.Until(() => host.Overlay.Polygons.Count() == count);
+            Thread.Sleep(1000);
             Host.Until(() => host.Overlay.Polygons.Count() == count);
             return host.Overlay.Polygons.ToList();
         }
