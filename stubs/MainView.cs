@@ -170,12 +170,6 @@ namespace gdGCS
             Connected?.Invoke(null, EventArgs.Empty);
         }
 
-        public static void Disconnect()
-        {
-            MavConnection.IsConnected = false;
-            Disconnected?.Invoke(null, EventArgs.Empty);
-        }
-
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             foreach (var plugin in _plugins) plugin.RunOnClose();
