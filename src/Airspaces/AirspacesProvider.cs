@@ -96,19 +96,41 @@ CREATE TABLE IF NOT EXISTS load_log (id INTEGER PRIMARY KEY, utc TEXT, local TEX
             }
         }
 
-        // each country's local copy of its files, kept for rebuilds
+        // the countries' local copies of their files, kept for rebuilds
+        private static string DirSources => Path.Combine(DirAirspace, "sources");
+
         private static string CountryFolder(string country)
         {
             foreach (char c in Path.GetInvalidFileNameChars())
                 country = country.Replace(c, '_');
-            return Path.Combine(DirAirspace, "sources", country);
+            return Path.Combine(DirSources, country);
         }
+
+        /// <summary>Makes these files a country's local copy, in place of the earlier one</summary>
+        private static void ReplaceLocalCopy(string country, IEnumerable<(string name, byte[] data)> files)
+        {
+            string folder = CountryFolder(country);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Directory.CreateDirectory(folder);
+            foreach (var file in files)
+                File.WriteAllBytes(Path.Combine(folder, file.name), file.data);
+        }
+
+        // the database whose schema is known to exist
+        private static string _schemaReady;
 
         private static SQLiteConnection Open()
         {
-            var connection = new SQLiteConnection("Data Source=" + Path.Combine(DirAirspace, "airspaces.sqlite"));
+            string path = Path.Combine(DirAirspace, "airspaces.sqlite");
+            bool ready = _schemaReady == path && File.Exists(path);
+            var connection = new SQLiteConnection("Data Source=" + path);
             connection.Open();
-            Execute(connection, SCHEMA);
+            if (!ready)
+            {
+                Execute(connection, SCHEMA);
+                _schemaReady = path;
+            }
             return connection;
         }
 
@@ -184,9 +206,8 @@ CREATE TABLE IF NOT EXISTS load_log (id INTEGER PRIMARY KEY, utc TEXT, local TEX
                 {
                     Execute(connection, "DELETE FROM zones; DELETE FROM sources;");
                 }
-                string sources = Path.Combine(DirAirspace, "sources");
-                if (Directory.Exists(sources))
-                    Directory.Delete(sources, true);
+                if (Directory.Exists(DirSources))
+                    Directory.Delete(DirSources, true);
             }
         }
 
@@ -652,7 +673,7 @@ CREATE TABLE IF NOT EXISTS load_log (id INTEGER PRIMARY KEY, utc TEXT, local TEX
 
         private void ImportFiles(List<string> files, string country, bool isCustom)
         {
-            var loaded = new List<(string path, ParsedFile file)>();
+            var loaded = new List<(string name, byte[] data, ParsedFile file)>();
             foreach (string path in files)
             {
                 byte[] data;
@@ -667,7 +688,7 @@ CREATE TABLE IF NOT EXISTS load_log (id INTEGER PRIMARY KEY, utc TEXT, local TEX
                 }
                 ParsedFile file = ReadLogged(country, Path.GetFileName(path), path, data, isCustom ? "" : country);
                 if (file != null)
-                    loaded.Add((path, file));
+                    loaded.Add((Path.GetFileName(path), data, file));
             }
             if (loaded.Count == 0)
                 return;
@@ -679,19 +700,11 @@ CREATE TABLE IF NOT EXISTS load_log (id INTEGER PRIMARY KEY, utc TEXT, local TEX
                     if (!isCustom)
                         Execute(connection, "DELETE FROM zones WHERE is_custom = 0 AND source_id IN (SELECT id FROM sources WHERE country = @p0); DELETE FROM sources WHERE is_custom = 0 AND country = @p0", country);
                     foreach (var item in loaded)
-                        Store(connection, Path.GetFileName(item.path), country, isCustom, item.file);
+                        Store(connection, item.name, country, isCustom, item.file);
                     transaction.Commit();
                 }
                 if (!isCustom)
-                {
-                    // the files become the country's local copy, kept for rebuilds
-                    string folder = CountryFolder(country);
-                    if (Directory.Exists(folder))
-                        Directory.Delete(folder, true);
-                    Directory.CreateDirectory(folder);
-                    foreach (var item in loaded)
-                        File.Copy(item.path, Path.Combine(folder, Path.GetFileName(item.path)), true);
-                }
+                    ReplaceLocalCopy(country, loaded.Select(item => (item.name, item.data)));
             }
         }
 
@@ -735,19 +748,13 @@ CREATE TABLE IF NOT EXISTS load_log (id INTEGER PRIMARY KEY, utc TEXT, local TEX
             if (ReadLogged(country, download.name, url, download.data, country) == null)
                 return;
             lock (_dbLock)
-            {
-                string folder = CountryFolder(country);
-                if (Directory.Exists(folder))
-                    Directory.Delete(folder, true);
-                Directory.CreateDirectory(folder);
-                File.WriteAllBytes(Path.Combine(folder, download.name), download.data);
-            }
+                ReplaceLocalCopy(country, new[] { download });
         }
 
         /// <summary>Replaces every zone that is not custom by those of each country's local copy</summary>
         private void Rebuild()
         {
-            string sources = Path.Combine(DirAirspace, "sources");
+            string sources = DirSources;
             var countries = new List<(string country, string name, ParsedFile file)>();
             if (Directory.Exists(sources))
             {
