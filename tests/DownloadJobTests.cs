@@ -18,6 +18,7 @@ namespace AirspacesPlugin.Tests
         {
             private readonly HttpListener _listener = new HttpListener();
             public string Content { get; set; }
+            public string FileName { get; set; }
             public string Url { get; }
 
             public Server(string content)
@@ -38,6 +39,7 @@ namespace AirspacesPlugin.Tests
                         {
                             HttpListenerContext context = _listener.GetContext();
                             byte[] body = Encoding.UTF8.GetBytes(Content);
+                            if (FileName != null) context.Response.AddHeader("Content-Disposition", $"attachment; filename=\"{FileName}\"");
                             context.Response.OutputStream.Write(body, 0, body.Length);
                             context.Response.Close();
                         }
@@ -83,6 +85,23 @@ namespace AirspacesPlugin.Tests
                 using (var host = new Host(userData))
                 {
                     Assert.Contains("Geo awareness data update is available: Switzerland", host.Answer("Geo Awareness update", "OK"));
+                }
+            }
+        }
+
+        [Fact]
+        public void Download_KeepsTheServersFileNameInTheCountrysFolder()
+        {
+            using (var server = new Server(Data.Ed269) { FileName = "../../zones.geojson" })
+            {
+                string userData = Host.NewUserData();
+                Data.Write(userData, "airspaces_URLs.json", $"{{ \"Switzerland\": \"{server.Url}\" }}");
+                using (var host = new Host(userData))
+                {
+                    host.Update(countries: new List<string> { "Switzerland" });
+                    Assert.True(File.Exists(Path.Combine(AirspacesProvider.DirAirspace, "sources", "Switzerland", "zones.geojson")));
+                    Assert.False(File.Exists(Path.Combine(AirspacesProvider.DirAirspace, "zones.geojson")));
+                    Assert.Equal(new[] { "CHARLIE" }, Names());
                 }
             }
         }

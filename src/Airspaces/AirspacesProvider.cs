@@ -717,7 +717,8 @@ CREATE TABLE IF NOT EXISTS load_log (id INTEGER PRIMARY KEY, utc TEXT, local TEX
             using (HttpResponseMessage response = client.GetAsync(url).GetAwaiter().GetResult())
             {
                 response.EnsureSuccessStatusCode();
-                string name = response.Content.Headers.ContentDisposition?.FileName?.Trim('"');
+                // the server's file name, without any folder, so that it stays in the country's folder
+                string name = Path.GetFileName(response.Content.Headers.ContentDisposition?.FileName?.Trim('"'));
                 if (string.IsNullOrWhiteSpace(name))
                     name = Path.GetFileName(new Uri(url).AbsolutePath);
                 if (string.IsNullOrWhiteSpace(name))

@@ -29,6 +29,8 @@ namespace AirspacesPlugin
         GMapMarker _markerWarning;
 
         bool _warning = false;
+        // a check of the UAV position runs on the thread pool: one at a time
+        volatile bool _checkRunning = false;
         PointLatLngAlt _warning_point;
         double _warning_dist_alt_m = 0;
 
@@ -343,19 +345,26 @@ namespace AirspacesPlugin
         {
             bool warning = false;
             _timer_update_uav_pos.Enabled = false;
-            if (MainView.MavConnection != null && MainView.MavConnection.IsConnected && _airspaces_settings.IsOverlayEnabled)
+            if (_checkRunning)
             {
+                // the check of an earlier tick still runs: it shares the fences and the warning
+            }
+            else if (MainView.MavConnection != null && MainView.MavConnection.IsConnected && _airspaces_settings.IsOverlayEnabled)
+            {
+                _checkRunning = true;
                 ThreadPool.QueueUserWorkItem(delegate (object state)
                 {
                     PointLatLngAlt current_position = MainView.MavConnection.CurrentState.VehiclePositionOnTerrain;
                     if (!MainView.MavConnection.CurrentState.HasVehiclePosition)
                     {
                         ShowInvalidPositionWarning();
+                        _checkRunning = false;
                         return;
                     }
                     if (!AirspacesProvider.Instance.HasLoadedAirspaceData())
                     {
                         ShowNoDataAvailableWarning();
+                        _checkRunning = false;
                         return;
                     }
                     float verticalSpeed = MainView.MavConnection.CurrentState.VerticalSpeed;
@@ -499,6 +508,7 @@ namespace AirspacesPlugin
                         _lastSpokenText = "";
                         lastWarningKey = "";
                     }
+                    _checkRunning = false;
                     return;
                 });
             }
