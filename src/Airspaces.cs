@@ -132,7 +132,7 @@ namespace AirspacesPlugin
         private float _map_zoom;
         private AirspaceSettings _airspaceSettings = new AirspaceSettings();
         private const string SETTINGS_FILENAME = "AirspacesSettings.xml";
-        private GeoAwareness _geoAwarness;
+        private GeoAwareness _geoAwareness;
 
         public DarkToolWindow pluginUI { get; set; }
         public bool isWidget { get { return false; } }
@@ -365,13 +365,12 @@ namespace AirspacesPlugin
                                 {
                                     TerrainHeight terrainAtPolygon = Terrain.At(entry.Polygons[0].Lat, entry.Polygons[0].Lng);
                                     ground_level = terrainAtPolygon.IsKnown ? (float)terrainAtPolygon.Amsl : 0;
-                                    float altH_float = AirspacesProvider.ConvertHeight(entry.AreaLowest, ground_level);
                                     float altH_upper = AirspacesProvider.ConvertHeight(entry.AreaHighest, ground_level);
 
                                     if (altH_upper > this._airspaceSettings.MSL_LIMIT_METERS) continue;
                                 }
-                                TerrainHeight terrainAtPolygon2 = Terrain.At(entry.Polygons[0].Lat, entry.Polygons[0].Lng);
-                                ground_level = (float)terrainAtPolygon2.Amsl;
+                                TerrainHeight terrain = Terrain.At(entry.Polygons[0].Lat, entry.Polygons[0].Lng);
+                                ground_level = (float)terrain.Amsl;
 
                                 float altL = entry.AreaLowest.Length > 0 ? AirspacesProvider.ConvertHeight(entry.AreaLowest, ground_level) : 0;
                                 float altU = entry.AreaHighest.Length > 0 ? AirspacesProvider.ConvertHeight(entry.AreaHighest, ground_level) : 0;
@@ -383,7 +382,7 @@ namespace AirspacesPlugin
                                     {
                                         poly.ToolTipText += "\n" + entry.AreaLowest + " - " + entry.AreaHighest + " (altitude not readable, not used)";
                                     }
-                                    else if (terrainAtPolygon2.IsKnown)
+                                    else if (terrain.IsKnown)
                                     {
                                         poly.ToolTipText += "\n" + FormatAltitudeBand(altL, altU, ground_level);
                                     }
@@ -401,9 +400,9 @@ namespace AirspacesPlugin
                 {
                 }
             });
-            if (_geoAwarness != null)
+            if (_geoAwareness != null)
             {
-                _geoAwarness.update();
+                _geoAwareness.update();
             }
         }
 
@@ -420,10 +419,10 @@ namespace AirspacesPlugin
 
         private void AddMenuItems(ToolStripItem parentMenuItem, ToolStripItem[] items)
         {
-            ToolStripDropDownItem SpecialParent = parentMenuItem as ToolStripDropDownItem;
-            if (SpecialParent != null)
+            ToolStripDropDownItem parentDropDown = parentMenuItem as ToolStripDropDownItem;
+            if (parentDropDown != null)
             {
-                SpecialParent.DropDownItems.AddRange(items);
+                parentDropDown.DropDownItems.AddRange(items);
             }
         }
 
@@ -542,7 +541,7 @@ namespace AirspacesPlugin
                 if (gdGCS.MainView.isDayMode) { tsButton.Image = Resources.topMenuIcon; } else { tsButton.Image = Resources.topMenuIcon_b; }
             };
 
-            _geoAwarness = new GeoAwareness(RestrictedAreasOverlay, _airspaceSettings);
+            _geoAwareness = new GeoAwareness(RestrictedAreasOverlay, _airspaceSettings);
             gdGCS.MainView.Connected += delegate (object s, EventArgs e)
             {
                 if (gdGCS.MainView.MavConnection != null)
@@ -812,19 +811,19 @@ namespace AirspacesPlugin
 
         private List<string> ShowCountryUpdateDialog()
         {
-            using (var format = new Form())
+            using (var form = new Form())
             using (var countryList = new CheckedListBox())
             using (var btnSelectAll = new Button())
             using (var btnClear = new Button())
             using (var btnDownload = new Button())
             using (var btnCancel = new Button())
             {
-                format.Text = Text("Download geo awareness data");
-                format.StartPosition = FormStartPosition.CenterScreen;
-                format.FormBorderStyle = FormBorderStyle.FixedDialog;
-                format.MaximizeBox = false;
-                format.MinimizeBox = false;
-                format.ClientSize = new Size(420, 520);
+                form.Text = Text("Download geo awareness data");
+                form.StartPosition = FormStartPosition.CenterScreen;
+                form.FormBorderStyle = FormBorderStyle.FixedDialog;
+                form.MaximizeBox = false;
+                form.MinimizeBox = false;
+                form.ClientSize = new Size(420, 520);
 
                 countryList.CheckOnClick = true;
                 countryList.Location = new Point(12, 12);
@@ -866,11 +865,11 @@ namespace AirspacesPlugin
                 btnCancel.Size = new Size(90, 28);
                 btnCancel.DialogResult = DialogResult.Cancel;
 
-                format.Controls.AddRange(new Control[] { countryList, btnSelectAll, btnClear, btnDownload, btnCancel });
-                format.AcceptButton = btnDownload;
-                format.CancelButton = btnCancel;
+                form.Controls.AddRange(new Control[] { countryList, btnSelectAll, btnClear, btnDownload, btnCancel });
+                form.AcceptButton = btnDownload;
+                form.CancelButton = btnCancel;
 
-                if (format.ShowDialog() != DialogResult.OK)
+                if (form.ShowDialog() != DialogResult.OK)
                     return null;
 
                 var selected = new List<string>();
@@ -923,22 +922,22 @@ namespace AirspacesPlugin
 
         private void BtnParseFile_Click(object sender, EventArgs e)
         {
-            List<string> sPath= new List<string>();
-            using (OpenFileDialog choofdlog = new OpenFileDialog())
+            List<string> files = new List<string>();
+            using (OpenFileDialog fileDialog = new OpenFileDialog())
             {
-                choofdlog.Filter = "Geo awareness files|*.txt;*.geojson;*.json;*.zip|OpenAir Text files|*.txt|GeoJSON files|*.geojson;*.json;*.zip";
-                choofdlog.Multiselect = true;
-                if (choofdlog.ShowDialog() == DialogResult.Cancel)
+                fileDialog.Filter = "Geo awareness files|*.txt;*.geojson;*.json;*.zip|OpenAir Text files|*.txt|GeoJSON files|*.geojson;*.json;*.zip";
+                fileDialog.Multiselect = true;
+                if (fileDialog.ShowDialog() == DialogResult.Cancel)
                     return;
 
-                foreach (var file_name in choofdlog.FileNames)
+                foreach (var file_name in fileDialog.FileNames)
                 {
                     if (File.Exists(file_name))
-                        sPath.Add(file_name);
+                        files.Add(file_name);
                 }
             }
                         
-            if (sPath.Count == 0) return;
+            if (files.Count == 0) return;
 
             string selectedCountry = ShowCountrySelectionDialog();
             if (selectedCountry == null) return;
@@ -947,7 +946,7 @@ namespace AirspacesPlugin
 
             BeginAirspaceUpdate(new AirspaceDataParsingRequest
             {
-                Files = sPath,
+                Files = files,
                 ImportCountry = selectedCountry,
                 IsCustom = isCustom
             }, Text("Geo awareness update is in progress. Importing selected files..."), true);
@@ -1113,9 +1112,9 @@ namespace AirspacesPlugin
                 try
                 {
                     if (File.Exists(file_target)) File.Delete(file_target);
-                    var tmpHistory = AirspacesProvider.Instance.ReadLoadHistory();
+                    var history = AirspacesProvider.Instance.ReadLoadHistory();
                     FileStream fileStream = new FileStream(file_target, FileMode.Create, System.IO.FileAccess.Write);
-                    byte[] info = new UTF8Encoding(true).GetBytes(tmpHistory);
+                    byte[] info = new UTF8Encoding(true).GetBytes(history);
                     fileStream.Write(info, 0, info.Length);
                     fileStream.Close();
                     System.Diagnostics.Process.Start(file_target);
@@ -1137,16 +1136,16 @@ namespace AirspacesPlugin
 
             ThreadPool.QueueUserWorkItem(state =>
             {
-                var file_perimeter = Path.Combine(AirspacesProvider.DirAirspace, "airspace_database_info.txt");
+                var file_target = Path.Combine(AirspacesProvider.DirAirspace, "airspace_database_info.txt");
                 try
                 {
-                    if (File.Exists(file_perimeter)) File.Delete(file_perimeter);
-                    var tmpComment = AirspacesProvider.Instance.ReadComments();
-                    FileStream fileStream = new FileStream(file_perimeter, FileMode.Create, System.IO.FileAccess.Write);
-                    byte[] info = new UTF8Encoding(true).GetBytes(tmpComment);
+                    if (File.Exists(file_target)) File.Delete(file_target);
+                    var comments = AirspacesProvider.Instance.ReadComments();
+                    FileStream fileStream = new FileStream(file_target, FileMode.Create, System.IO.FileAccess.Write);
+                    byte[] info = new UTF8Encoding(true).GetBytes(comments);
                     fileStream.Write(info, 0, info.Length);
                     fileStream.Close();
-                    System.Diagnostics.Process.Start(file_perimeter);
+                    System.Diagnostics.Process.Start(file_target);
                    }
                     catch { }
             });
