@@ -293,9 +293,9 @@ namespace AirspacesPlugin
 
         public void update()
         {
-            string v = Airspaces.getAreaTypeActive(_airspaces_settings);
-            _database_update_required |= !v.Equals(_airspaces_selected);
-            _airspaces_selected = v;
+            string selected = Airspaces.getAreaTypeActive(_airspaces_settings);
+            _database_update_required |= !selected.Equals(_airspaces_selected);
+            _airspaces_selected = selected;
         }
 
         double _PredictionDuration_s = 10;
@@ -373,9 +373,9 @@ namespace AirspacesPlugin
                         verticalSpeed = 0.0f;
                     }
                     double groundSpeed = MainView.MavConnection.CurrentState.VehicleGroundSpeed;
-                    PointLatLngAlt prediction_3sec =
+                    PointLatLngAlt predicted_position =
                         current_position.newpos(MainView.MavConnection.CurrentState.VehicleGroundCourse, groundSpeed * _PredictionDuration_s + _distance_turnaround_m);
-                    prediction_3sec.Alt += verticalSpeed * _PredictionDuration_s;
+                    predicted_position.Alt += verticalSpeed * _PredictionDuration_s;
                     if (_geo_fences == null || current_position.GetDistance((PointLatLngAlt)_geo_area) > 500 || _database_update_required)
                     {
                         const float range = 0.5f;
@@ -399,7 +399,7 @@ namespace AirspacesPlugin
                     {
                         foreach (gdGCS.MissionStorage.GeoFence fence in _geo_fences)
                         {
-                            if (checkGeofenceAtitude(fence, current_position, prediction_3sec))
+                            if (checkGeofenceAltitude(fence, current_position, predicted_position))
                             {
                                 warning = true;
                                 warning_text = fence.Name;
@@ -416,7 +416,7 @@ namespace AirspacesPlugin
 
                             foreach (gdGCS.MissionStorage.GeoFence fence in fences)
                             {
-                                if (checkGeofenceAtitude(fence, current_position, prediction_3sec))
+                                if (checkGeofenceAltitude(fence, current_position, predicted_position))
                                 {
                                     warning = true;
                                     if (fence.Name != null)
@@ -509,7 +509,6 @@ namespace AirspacesPlugin
                         lastWarningKey = "";
                     }
                     _checkRunning = false;
-                    return;
                 });
             }
             else
@@ -543,7 +542,7 @@ namespace AirspacesPlugin
             }
         }
 
-        private bool checkGeofenceAtitude(gdGCS.MissionStorage.GeoFence fence, PointLatLngAlt p1, PointLatLngAlt p2)
+        private bool checkGeofenceAltitude(gdGCS.MissionStorage.GeoFence fence, PointLatLngAlt p1, PointLatLngAlt p2)
         {
             // the crossing counts only where the fence altitude band covers the predicted position
             if (fence.CheckGeofenceViolationVector(p1, p2) && fence.AppliesAtAltitudeAmsl(p2))
@@ -571,7 +570,7 @@ namespace AirspacesPlugin
         {
             double bearing = p1.GetBearing(p2);
             double distance = p1.GetDistance(p2);
-            for (double d = 0.99; d > 0; d += -0.05)
+            for (double d = 0.99; d > 0; d -= 0.05)
             {
                 PointLatLngAlt prediction = p1.newpos(bearing, distance * d);
                 prediction.Alt = p1.Alt + (p2.Alt - p1.Alt) * d;
