@@ -54,10 +54,7 @@ namespace AirspacesPlugin
         // Above Ground Level: the meters are relative to the ground under the zone
         public bool AboveGround;
     }
-}
 
-namespace AirspacesPlugin
-{
     /// <summary>
     /// The local database of UAS geographical zones: read from OpenAir and GeoJSON files, imported
     /// or downloaded per country, and queried by the map and the geo-awareness checks
