@@ -10,8 +10,8 @@ using Xunit;
 
 namespace AirspacesPlugin.Tests
 {
-    /// <summary>Jobs 1-4, 8 and 14: the start, the map, the altitude limit, the View menu, cleaning and closing</summary>
-    public class MapJobsTests
+    /// <summary>The start, the map, the altitude limit, the View menu, cleaning and closing</summary>
+    public class MapTests
     {
         private static List<GMapPolygon> Drawn(Host host, int count)
         {

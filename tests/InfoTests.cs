@@ -4,8 +4,8 @@ using Xunit;
 
 namespace AirspacesPlugin.Tests
 {
-    /// <summary>Job 9: View > Database Info and View > Download History</summary>
-    public class InfoJobTests
+    /// <summary>View > Database Info and View > Download History</summary>
+    public class InfoTests
     {
         private static Host Imported()
         {

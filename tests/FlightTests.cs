@@ -8,8 +8,8 @@ using Xunit;
 
 namespace AirspacesPlugin.Tests
 {
-    /// <summary>Jobs 10-13: warnings in flight, arm authorization, the zones for gdGCS, the arming announcement</summary>
-    public class FlightJobsTests
+    /// <summary>Warnings in flight, arm authorization, the zones for gdGCS, the arming announcement</summary>
+    public class FlightTests
     {
         private static string Prepared(bool effectsOff = false)
         {

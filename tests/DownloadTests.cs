@@ -10,8 +10,8 @@ using Xunit;
 
 namespace AirspacesPlugin.Tests
 {
-    /// <summary>Jobs 6 and 7: Download geo awareness data, and the update check at start, against a server on this machine</summary>
-    public class DownloadJobTests
+    /// <summary>Download geo awareness data, and the update check at start, against a server on this machine</summary>
+    public class DownloadTests
     {
         /// <summary>An HTTP server on 127.0.0.1 that serves one file</summary>
         private sealed class Server : IDisposable

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace AirspacesPlugin.Tests
 {
-    /// <summary>Job 5: Import geo awareness file, and the OpenAir and GeoJSON readers behind it</summary>
-    public class ImportJobTests
+    /// <summary>Import geo awareness file, and the OpenAir and GeoJSON readers behind it</summary>
+    public class ImportTests
     {
         private static List<DataEntry> All() => AirspacesProvider.Instance.ReadRecords(-90, 90, -180, 180, "");
 
