@@ -175,24 +175,31 @@ namespace AirspacesPlugin
             EnsureUasZoneEffectSettings(settings);
 
             if (!File.Exists(path)) return;
-            using (XmlReader reader = XmlReader.Create(path))
+            // a malformed file keeps the settings read above, as FromXml does
+            try
             {
-                while (reader.Read())
+                using (XmlReader reader = XmlReader.Create(path))
                 {
-                    if (reader.IsStartElement())
+                    while (reader.Read())
                     {
-                        if (reader.Name.Equals("draw_overlay")) 
+                        if (reader.IsStartElement())
                         {
-                            reader.Read();
-                            settings.IsOverlayEnabled = bool.Parse(reader.Value);
-                        }
-                        else if (reader.Name.Equals("MSL_LIMIT_METERS"))
-                        {
-                            reader.Read();
-                            settings.MSL_LIMIT_METERS = Int32.Parse(reader.Value);
+                            if (reader.Name.Equals("draw_overlay")) 
+                            {
+                                reader.Read();
+                                settings.IsOverlayEnabled = bool.Parse(reader.Value);
+                            }
+                            else if (reader.Name.Equals("MSL_LIMIT_METERS"))
+                            {
+                                reader.Read();
+                                settings.MSL_LIMIT_METERS = Int32.Parse(reader.Value);
+                            }
                         }
                     }
                 }
+            }
+            catch (Exception)
+            {
             }
         }
 

@@ -43,6 +43,16 @@ namespace AirspacesPlugin.Tests
         }
 
         [Fact]
+        public void Start_WithAMalformedSettingsFile_KeepsTheDefaults()
+        {
+            string userData = Host.NewUserData();
+            Directory.CreateDirectory(userData);
+            File.WriteAllText(Path.Combine(userData, "AirspacesSettings.xml"), "<AirspaceSettings><MSL_LIMIT_METERS>high</MSL_LIMIT_METERS>");
+            using (var host = new Host(userData))
+                Assert.NotNull(host.Item("Airspaces_Overlay"));
+        }
+
+        [Fact]
         public void Zones_AreDrawnForTheView_ColouredByEffect_NoneAtZoom7_AndToggled()
         {
             using (var host = Loaded())
