@@ -1120,13 +1120,17 @@ namespace AirspacesPlugin
                 {
                     if (File.Exists(file_target)) File.Delete(file_target);
                     var history = AirspacesProvider.Instance.ReadLoadHistory();
-                    FileStream fileStream = new FileStream(file_target, FileMode.Create, System.IO.FileAccess.Write);
-                    byte[] info = new UTF8Encoding(true).GetBytes(history);
-                    fileStream.Write(info, 0, info.Length);
-                    fileStream.Close();
+                    using (FileStream fileStream = new FileStream(file_target, FileMode.Create, System.IO.FileAccess.Write))
+                    {
+                        byte[] info = new UTF8Encoding(true).GetBytes(history);
+                        fileStream.Write(info, 0, info.Length);
+                    }
                     System.Diagnostics.Process.Start(file_target);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    ShowInfoFileError(file_target, ex, Text("Download History"));
+                }
             });
         }
 
@@ -1148,14 +1152,26 @@ namespace AirspacesPlugin
                 {
                     if (File.Exists(file_target)) File.Delete(file_target);
                     var comments = AirspacesProvider.Instance.ReadComments();
-                    FileStream fileStream = new FileStream(file_target, FileMode.Create, System.IO.FileAccess.Write);
-                    byte[] info = new UTF8Encoding(true).GetBytes(comments);
-                    fileStream.Write(info, 0, info.Length);
-                    fileStream.Close();
+                    using (FileStream fileStream = new FileStream(file_target, FileMode.Create, System.IO.FileAccess.Write))
+                    {
+                        byte[] info = new UTF8Encoding(true).GetBytes(comments);
+                        fileStream.Write(info, 0, info.Length);
+                    }
                     System.Diagnostics.Process.Start(file_target);
                    }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        ShowInfoFileError(file_target, ex, Text("Database Info"));
+                    }
             });
+        }
+
+        private void ShowInfoFileError(string file_target, Exception ex, string title)
+        {
+            gdGCS.MainView.GetInstance().BeginInvoke(new Action(() =>
+            {
+                DarkUI.Forms.DarkMessageBox.ShowError(Text("Unable to write or open ") + file_target + ": " + ex.Message, title);
+            }));
         }
 
         public void Run()

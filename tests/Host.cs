@@ -153,9 +153,10 @@ namespace AirspacesPlugin.Tests
             });
         }
 
+        /// <summary>Closes the host and any dialog still open, such as an error the test did not answer</summary>
         public void Dispose()
         {
-            if (View != null) Ui(() => View.Close());
+            if (View != null) Ui(() => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close()));
         }
     }
 }

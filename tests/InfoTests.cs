@@ -52,5 +52,16 @@ namespace AirspacesPlugin.Tests
                 Assert.Equal("The geo awareness database is empty.", AirspacesProvider.Instance.ReadComments());
             }
         }
+
+        [Fact]
+        public void DatabaseInfo_SaysWhenItsFileCannotBeWritten()
+        {
+            using (var host = new Host())
+            {
+                Directory.CreateDirectory(Path.Combine(AirspacesProvider.DirAirspace, "airspace_database_info.txt"));
+                host.Click("btnInfo");
+                Assert.StartsWith("Unable to write or open", host.Answer("Database Info", "OK"));
+            }
+        }
     }
 }
