@@ -133,6 +133,7 @@ namespace AirspacesPlugin
         private AirspaceSettings _airspaceSettings = new AirspaceSettings();
         private const string SETTINGS_FILENAME = "AirspacesSettings.xml";
         private GeoAwareness _geoAwareness;
+        private readonly object _polygonsLock = new object();
 
         public DarkToolWindow pluginUI { get; set; }
         public bool isWidget { get { return false; } }
@@ -325,12 +326,14 @@ namespace AirspacesPlugin
             if (gdGCS.MainView._dockMap.MainMap.Zoom <= 7)
             {
                 _map_zoom = (float)gdGCS.MainView._dockMap.MainMap.Zoom;
-                RestrictedAreasOverlay.Polygons.Clear();
+                lock (_polygonsLock) RestrictedAreasOverlay.Polygons.Clear();
                 return;
             }
 
             ThreadPool.QueueUserWorkItem(state =>
             {
+                // one refresh at a time: each clears and refills the overlay
+                lock (_polygonsLock)
                 try
                 {
                     // Capture current map values
@@ -403,8 +406,9 @@ namespace AirspacesPlugin
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageColorManager.AddMessage("Geo awareness zones could not be drawn: " + ex.Message, "GCS", "Warning", "DockMessages", false);
                 }
             });
             if (_geoAwareness != null)
