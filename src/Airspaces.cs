@@ -1016,7 +1016,8 @@ namespace AirspacesPlugin
             form.AcceptButton = okButton;
             form.CancelButton = cancelButton;
 
-            return form.ShowDialog() == DialogResult.OK ? comboBox.SelectedItem?.ToString() : null;
+            using (form)
+                return form.ShowDialog() == DialogResult.OK ? comboBox.SelectedItem?.ToString() : null;
         }
 
         private void BeginAirspaceUpdate(AirspaceDataParsingRequest request, string status, bool restoreOverlay)
