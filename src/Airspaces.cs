@@ -1080,7 +1080,7 @@ namespace AirspacesPlugin
             btnInfo.Text = updating ? Text("Database Info (update in progress)") : Text("Database Info");
             btnUpdate.Text = updating ? Text("Updating geo awareness data...") : Text("Download geo awareness data");
             tsButton.Text = updating ? Text("Geo Awareness (updating...)") : "Geo Awareness";
-            tsButton.Image = updating ? Resources.idle_circle : Resources.topMenuIcon;
+            tsButton.Image = updating ? Resources.idle_circle : gdGCS.MainView.isDayMode ? Resources.topMenuIcon : Resources.topMenuIcon_b;
         }
 
         private void DataParsingAsync_DoWork(object sender, DoWorkEventArgs e)
