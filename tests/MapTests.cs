@@ -43,11 +43,10 @@ namespace AirspacesPlugin.Tests
         }
 
         [Fact]
-        public void Start_WithAMalformedSettingsFile_KeepsTheDefaults()
+        public void Start_WithAMalformedSettingsFile_StillAddsTheMenu()
         {
             string userData = Host.NewUserData();
-            Directory.CreateDirectory(userData);
-            File.WriteAllText(Path.Combine(userData, "AirspacesSettings.xml"), "<AirspaceSettings><MSL_LIMIT_METERS>high</MSL_LIMIT_METERS>");
+            Data.Write(userData, "AirspacesSettings.xml", "<AirspaceSettings><MSL_LIMIT_METERS>high</MSL_LIMIT_METERS>");
             using (var host = new Host(userData))
                 Assert.NotNull(host.Item("Airspaces_Overlay"));
         }
